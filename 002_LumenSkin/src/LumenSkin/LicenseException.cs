@@ -14,6 +14,14 @@ public sealed class LicenseException : Exception
     /// </summary>
     public string Code { get; }
 
+    /// <summary>The code a server gave that is not among the known ones.</summary>
+    internal const string UnknownCode = "unknown";
+
+    public LicenseException(string code) : base(MessageFor(code))
+    {
+        Code = Known.Contains(code) ? code : UnknownCode;
+    }
+
     /// <summary>
     /// Built once, when the type is first used, with the default ordinal comparer; a repeated entry
     /// is silently collapsed. A code added here also needs its own arm in MessageFor, or it still

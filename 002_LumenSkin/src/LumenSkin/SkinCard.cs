@@ -66,7 +66,7 @@ public sealed class SkinCard : INotifyPropertyChanged
     }
     private static BitmapSource Load(SkinEntry skin, string path, bool unpremultiply)
     {
-        using var stream = skin.ProtectedSource is { } protectedSource ? new MemoryStream(protectedSource.Bytes(path), false) : File.OpenRead(Path.Combine(skin.SourceDirectory, path));
+        using Stream stream = skin.ProtectedSource is { } protectedSource ? new MemoryStream(protectedSource.Bytes(path), false) : File.OpenRead(Path.Combine(skin.SourceDirectory, path));
         var decoded = new BitmapImage();
         // OnLoad decodes fully before the stream is disposed, and Freeze allows use from other
         // threads.

@@ -12,7 +12,7 @@ namespace Updates;
 
 internal static class PurpleLauncher
 {
-    private const string PurpleUri = "nc-purple://?active=true&appGroupCode=p0004";
+    internal const string PurpleUri = "nc-purple://?active=true&appGroupCode=p0004";
     private const string LaunchHint = "PURPLE에서 리니지 클래식의 ‘게임 실행’을 눌러 주세요. 로그인이나 업데이트가 필요하면 먼저 완료해 주세요.";
     /// <summary>
     /// Runs the launch on a thread-pool thread under a 20-second limit linked to the caller's

@@ -163,7 +163,7 @@ internal static class SkinStorage
         }
     }
 
-    private static void EnsureNoReparsePoints(string path) {
+    internal static void EnsureNoReparsePoints(string path) {
         // Checks the path and every ancestor up to the root. Parts that don't exist are skipped,
         // so this can run before the path is created. Example: C:\a\b checks C:\a\b, then C:\a,
         // then C:\.
