@@ -300,13 +300,15 @@ public sealed class LauncherService
                 DungeonEntryValidator.ValidateDirectEntry(file, data);
                 target = PatchStrings.TextEntry263();
             }
-            else if (file.EndsWith(".png", StringComparison.OrdinalIgnoreCase))
-            {
-                PngChunkValidator.DecompressImage(data);
-            }
             else
             {
-                PngChunkValidator.ValidateStream(data);
+                if (file.EndsWith(".png", StringComparison.OrdinalIgnoreCase))
+                    PngChunkValidator.DecompressImage(data);
+                else
+                    PngChunkValidator.ValidateStream(data);
+                // The direct-entry skin's resource replaces the direct entry, which has no pinned content.
+                if (skin.Id == DungeonEntryValidator.DirectEntryName)
+                    target = PatchStrings.TextEntry268();
             }
 
             if (target is null)
