@@ -129,11 +129,15 @@ public sealed class LicenseClient : IDisposable
             await RequireAuthorizedAsync();
             return true;
         }
-        catch (LicenseException exception)
+        catch (LicenseException)
         {
             sessionToken = null;
-            if (exception.Code != "server_unreachable")
-                File.Delete(sessionPath);
+            File.Delete(sessionPath);
+            return false;
+        }
+        catch (HttpRequestException)
+        {
+            sessionToken = null;
             return false;
         }
     }
@@ -164,17 +168,7 @@ public sealed class LicenseClient : IDisposable
         using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(serverUri, path)) { Content = JsonContent.Create(body) };
         if (token is not null)
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        HttpResponseMessage response;
-        try
-        {
-            response = await http.SendAsync(request, cancellationToken);
-        }
-        catch (HttpRequestException)
-        {
-            throw new LicenseException("server_unreachable");
-        }
-
-        using (response)
+        using (var response = await http.SendAsync(request, cancellationToken))
         {
             var bytes = await response.Content.ReadAsByteArrayAsync(cancellationToken);
             ServerAnswer? answer;

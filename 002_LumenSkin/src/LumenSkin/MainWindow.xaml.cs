@@ -29,9 +29,16 @@ public partial class MainWindow : Window
         InitializeComponent();
         foreach (var skin in launcher.Skins)
         {
-            var card = new SkinCard(skin) { IsSelected = launcher.Settings.SelectedSkinIds.Contains(skin.Id) };
-            card.PropertyChanged += Card_PropertyChanged;
-            cards.Add(card);
+            try
+            {
+                var card = new SkinCard(skin) { IsSelected = launcher.Settings.SelectedSkinIds.Contains(skin.Id) };
+                card.PropertyChanged += Card_PropertyChanged;
+                cards.Add(card);
+            }
+            catch (Exception exception) when (exception is IOException or NotSupportedException or FormatException or InvalidDataException or UnauthorizedAccessException)
+            {
+                Status.Text = $"The skin {skin.Name} cannot be shown: {exception.Message}";
+            }
         }
 
         Cards.ItemsSource = cards;
