@@ -122,8 +122,9 @@ public sealed class LauncherService
     public void SaveSettings() => Save(SettingsPath, Settings);
 
     /// <summary>Removes a skin of the collection, its folder and its selection.</summary>
-    public void RemoveSkin(SkinEntry skin)
+    public async Task RemoveSkinAsync(SkinEntry skin)
     {
+        await authorizedOperation();
         if (skin.ProtectedSource is not null || Path.GetDirectoryName(Path.GetFullPath(skin.SourceDirectory)) != Path.GetFullPath(CollectionPath))
             throw new InvalidOperationException("Only a skin of the collection folder can be removed: " + skin.Name);
         EnsureNoReparsePoints(skin.SourceDirectory);

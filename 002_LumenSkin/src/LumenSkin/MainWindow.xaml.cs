@@ -77,17 +77,17 @@ public partial class MainWindow : Window
         launcher.SaveSettings();
     }
 
-    private void Remove_Click(object sender, RoutedEventArgs e)
+    private async void Remove_Click(object sender, RoutedEventArgs e)
     {
         if (((FrameworkElement)sender).DataContext is not SkinCard card ||
             MessageBox.Show(this, $"Remove {card.Entry.Name} from the library?", Title, MessageBoxButton.YesNo) != MessageBoxResult.Yes)
             return;
         try
         {
-            launcher.RemoveSkin(card.Entry);
+            await launcher.RemoveSkinAsync(card.Entry);
             cards.Remove(card);
         }
-        catch (Exception exception) when (exception is IOException or InvalidOperationException or InvalidDataException or UnauthorizedAccessException)
+        catch (Exception exception) when (exception is LicenseException or HttpRequestException or IOException or InvalidOperationException or InvalidDataException or UnauthorizedAccessException)
         {
             Status.Text = exception.Message;
         }
