@@ -17,7 +17,7 @@ public static class LcxWriter
     {
         using var output = new MemoryStream();
         using var writer = new BinaryWriter(output, Encoding.UTF8);
-        using var compressor = new Compressor(19);
+        using var compressor = new Compressor();
         var cipherKey = key is null ? null : SHA256.HashData(key);
         var list = entries.ToList();
         writer.Write(Magic);
