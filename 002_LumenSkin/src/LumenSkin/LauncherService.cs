@@ -18,7 +18,6 @@ namespace LumenSkin;
 public sealed class LauncherService
 {
     private const string SkinFileName = "skin.json";
-    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
     private readonly Func<Task> authorizedOperation;
     private readonly string legacyRoot;
@@ -365,14 +364,11 @@ public sealed class LauncherService
     }
 
     private static T? Load<T>(string path) where T : class =>
-        File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllBytes(path), JsonOptions) : null;
+        File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllBytes(path)) : null;
 
     private static void Save<T>(string path, T value)
     {
         EnsureNoReparsePoints(path);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        var temporaryPath = path + StringTable.StringAt186() + Guid.NewGuid().ToString(StringTable.StringAt166()) + StringTable.StringAt187();
-        File.WriteAllBytes(temporaryPath, JsonSerializer.SerializeToUtf8Bytes(value, JsonOptions));
-        File.Move(temporaryPath, path, true);
+        PackageInstaller.WriteJsonFile(path, value);
     }
 }

@@ -25,7 +25,7 @@ public sealed class LicenseClient : IDisposable
     private readonly HttpClient http;
     private readonly Uri serverUri;
     private readonly string version;
-    private readonly Func<string> deviceId;
+    private readonly Lazy<string> deviceId;
     private readonly string sessionPath;
     private string? sessionToken;
 
@@ -36,7 +36,7 @@ public sealed class LicenseClient : IDisposable
         http = handler is null ? new HttpClient() : new HttpClient(handler, false);
         http.Timeout = TimeSpan.FromSeconds(30);
         this.sessionPath = sessionPath ?? Path.Combine(SkinStorage.DefaultRoot, "session.bin");
-        this.deviceId = deviceId ?? PythonCompatibleDeviceId.Create;
+        this.deviceId = new Lazy<string>(deviceId ?? PythonCompatibleDeviceId.Create);
         RememberSessionPreference = File.Exists(this.sessionPath);
     }
 
@@ -59,7 +59,7 @@ public sealed class LicenseClient : IDisposable
     public async Task LoginWithBrowserAsync(bool remember, Action<string, Uri> onCode, CancellationToken cancellationToken)
     {
         LoginPersistenceWarning = null;
-        var device = deviceId();
+        var device = deviceId.Value;
         var start = await PostAsync<DeviceStart>("device/start", new { device_id = device, version }, null, cancellationToken);
         if (string.IsNullOrWhiteSpace(start.DeviceCode) || string.IsNullOrWhiteSpace(start.UserCode) ||
             !Uri.TryCreate(start.VerificationUri, UriKind.Absolute, out var verificationUri) || verificationUri.Scheme != Uri.UriSchemeHttps)
@@ -117,7 +117,7 @@ public sealed class LicenseClient : IDisposable
             stored = null;
         }
 
-        if (stored is null || stored.DeviceId != deviceId())
+        if (stored is null || stored.DeviceId != deviceId.Value)
         {
             File.Delete(sessionPath);
             return false;
@@ -146,7 +146,7 @@ public sealed class LicenseClient : IDisposable
     public async Task RequireAuthorizedAsync()
     {
         var token = sessionToken ?? throw new LicenseException("not_signed_in");
-        var answer = await PostAsync<SessionCheck>("session/check", new { device_id = deviceId(), version }, token, CancellationToken.None);
+        var answer = await PostAsync<SessionCheck>("session/check", new { device_id = deviceId.Value, version }, token, CancellationToken.None);
         if (answer.Licensed != true)
             throw new LicenseException(answer.Code ?? "not_licensed");
     }
