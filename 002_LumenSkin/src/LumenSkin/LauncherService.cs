@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -43,7 +42,7 @@ public sealed class LauncherService
 
     /// <summary>Starts the game through its launcher; returns the status to show.</summary>
     internal Func<CancellationToken, Task<string>> StartGame { get; set; } = PurpleLauncher.LaunchAsync;
-    internal Func<bool> GameIsRunning { get; set; } = () => Process.GetProcessesByName(StringTable.StringAt198()).Length > 0;
+    internal Func<bool> GameIsRunning { get; set; } = PurpleLauncher.IsGameRunning;
     internal TimeSpan PollInterval { get; set; } = TimeSpan.FromSeconds(1);
 
     private string SettingsPath => Path.Combine(DataRoot, StringTable.StringAt179());

@@ -286,7 +286,7 @@ internal static class PurpleLauncher
                        StringComparison.OrdinalIgnoreCase);
     }
 
-    private static bool IsGameRunning()
+    internal static bool IsGameRunning()
     {
         var processes = Process.GetProcessesByName(StringTable.StringAt198());
         try
