@@ -275,19 +275,20 @@ public sealed class LauncherService
     /// </summary>
     private static void PrepareReplacements(SkinEntry skin, string replacements, StringBuilder log)
     {
-        if (skin.ProtectedSource is not null)
-            throw new InvalidDataException($"The bundled skin {skin.Name} cannot be applied.");
+        // A bundled skin's resources are the entries under its resource folder in the bundle.
         var resourceRoot = Path.Combine(skin.SourceDirectory, skin.ResourcesPath);
-        var files = Directory.Exists(resourceRoot)
-            ? Directory.EnumerateFiles(resourceRoot, "*", SearchOption.AllDirectories).Select(path => Path.GetRelativePath(resourceRoot, path).Replace('\\', '/')).Order().ToArray()
-            : [];
+        var files = skin.ProtectedSource is { } bundle
+            ? bundle.List(skin.ResourcesPath)
+            : Directory.Exists(resourceRoot)
+                ? Directory.EnumerateFiles(resourceRoot, "*", SearchOption.AllDirectories).Select(path => Path.GetRelativePath(resourceRoot, path).Replace('\\', '/')).Order().ToArray()
+                : [];
         if (files.Length != skin.ResourceCount)
             throw new InvalidDataException($"The skin {skin.Name} holds {files.Length} resources, not {skin.ResourceCount}.");
         AudioEntryValidator.ValidateAudioList(skin.Id, files);
         DungeonEntryValidator.ValidateFileList(skin.Id, files);
         foreach (var file in files)
         {
-            var data = File.ReadAllBytes(Path.Combine(resourceRoot, file));
+            var data = skin.ProtectedSource?.Bytes(Path.Join(skin.ResourcesPath, file)) ?? File.ReadAllBytes(Path.Combine(resourceRoot, file));
             string? target = null;
             if (AudioEntryValidator.IsAudioEntry(file))
             {

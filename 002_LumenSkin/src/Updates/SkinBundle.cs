@@ -16,4 +16,12 @@ internal sealed class SkinBundle(string archivePath, byte[] key, string skinDire
             ?? throw new FileNotFoundException("The skin bundle holds no " + entryName);
         return archive.Extract([entry])[entryName];
     }
+
+    /// <summary>The files under a folder of the skin, relative to that folder, in order.</summary>
+    public string[] List(string folder)
+    {
+        using var archive = new LcxFile(archivePath, key);
+        var prefix = Path.Join(skinDirectory, folder).Replace('\\', '/').TrimEnd('/') + "/";
+        return archive.Entries.Where(entry => entry.EntryName.StartsWith(prefix, StringComparison.Ordinal)).Select(entry => entry.EntryName[prefix.Length..]).Order().ToArray();
+    }
 }
