@@ -58,7 +58,7 @@ internal static partial class PathResolver {
     internal static string? GetRealPath(string path) {
         var current = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
         var visited = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { current };
-        for (var attempt = 0; attempt < 40; attempt++) {
+        for (var attempt = 0; attempt <= 40; attempt++) {
             if (current.Length < 3 || !char.IsAsciiLetter(current[0]) || current[1] != ':' || current[2] != '\\') {
                 throw new InvalidDataException(StringTable.StringAt167());
             }
