@@ -58,7 +58,7 @@ static class PatchRollbackTest
             System.IO.File.WriteAllBytes(PackageInstaller.ResolveSafePath(state.WorkDirectory, name), RandomNumberGenerator.GetBytes(1024));
         var headerPath   = PackageInstaller.ResolveSafePath(state.WorkDirectory, EncodedStringTable.TextEntry229());
         var manifestPath = PackageInstaller.ResolveSafePath(state.WorkDirectory, EncodedStringTable.TextEntry44());
-        PatchTestRunner.A(headerPath, EncodedStringTable.TextEntry250(), 1, state.HeaderBytes);
+        PatchTestRunner.WriteGameArchive(headerPath, EncodedStringTable.TextEntry250(), 1, state.HeaderBytes);
         // The manifest records the hash and length of the header file as written, so it must be
         // created after that file.
         PackageInstaller.WriteJsonFile(manifestPath, new MetadataHolder<Dictionary<string, object>>(new Dictionary<string, object> { [EncodedStringTable.TextEntry57()] = new FileSizePair<string, long>(PackageInstaller.ComputeFileSha256(headerPath), new System.IO.FileInfo(headerPath).Length) }));
@@ -169,8 +169,8 @@ static class PatchValidationTest
             var headerPath   = System.IO.Path.Combine(workDirectory, EncodedStringTable.TextEntry229());
             var extraPath    = System.IO.Path.Combine(workDirectory, EncodedStringTable.TextEntry267());
             var manifestPath = System.IO.Path.Combine(workDirectory, EncodedStringTable.TextEntry44());
-            PatchTestRunner.A(headerPath, EncodedStringTable.TextEntry58(), 1, originalPayload);
-            PatchTestRunner.A(extraPath, EncodedStringTable.TextEntry154(), 1, null);
+            PatchTestRunner.WriteGameArchive(headerPath, EncodedStringTable.TextEntry58(), 1, originalPayload);
+            PatchTestRunner.WriteGameArchive(extraPath, EncodedStringTable.TextEntry154(), 1, null);
             PackageInstaller.WriteJsonFile(manifestPath,
                 new MetadataHolder<Dictionary<string, object>>(new Dictionary<string, object> {
                     [EncodedStringTable.TextEntry57()]  = new FileSizePair<string, long>(PackageInstaller.ComputeFileSha256(headerPath), new System.IO.FileInfo(headerPath).Length),
@@ -243,7 +243,7 @@ static class PatchValidationTest
             // it.
             ExpectFailure(() => PayloadVerifier.VerifyPayloadBytes(tamperedOriginal), EncodedStringTable.TextEntry280(), ref passed);
             var tamperedHeaderPath = System.IO.Path.Combine(scenarioDirectory, EncodedStringTable.TextEntry281());
-            PatchTestRunner.A(tamperedHeaderPath, EncodedStringTable.TextEntry58(), 1, tamperedOriginal);
+            PatchTestRunner.WriteGameArchive(tamperedHeaderPath, EncodedStringTable.TextEntry58(), 1, tamperedOriginal);
             // The tampered header and its manifest are written consistently into the backup. The
             // failure therefore has to come from checking content, not from a manifest mismatch.
             System.IO.File.Copy(tamperedHeaderPath, System.IO.Path.Combine(backupDirectory, EncodedStringTable.TextEntry229()), true);

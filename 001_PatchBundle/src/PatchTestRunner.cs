@@ -12,12 +12,12 @@ internal static class PatchTestRunner
     }
 
     /// <summary>
-    /// Writes a game archive of n entries: the named one first, holding bytes (1024 random bytes
-    /// when null), then random filler entries.
+    /// Writes a game archive of entryCount entries: the named one first, holding bytes (1024 random
+    /// bytes when null), then random filler entries.
     /// </summary>
-    internal static void A(string path, string entryName, int n, byte[]? bytes)
+    internal static void WriteGameArchive(string path, string entryName, int entryCount, byte[]? bytes)
     {
-        var entries = Enumerable.Range(0, n).Select(index => KeyValuePair.Create(
+        var entries = Enumerable.Range(0, entryCount).Select(index => KeyValuePair.Create(
             index == 0 ? entryName : $"{entryName}.{index}",
             index == 0 && bytes is not null ? bytes : RandomNumberGenerator.GetBytes(1024)));
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);

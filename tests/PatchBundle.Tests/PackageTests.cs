@@ -26,7 +26,7 @@ internal sealed class GameFolder : IDisposable
         Directory.CreateDirectory(Replacements);
         File.WriteAllBytes(Path.Combine(Replacements, EncodedStringTable.TextEntry268()), Replacement);
         File.WriteAllBytes(Key, RandomNumberGenerator.GetBytes(128));
-        PatchTestRunner.A(Archive, EncodedStringTable.TextEntry154(), 3, null);
+        PatchTestRunner.WriteGameArchive(Archive, EncodedStringTable.TextEntry154(), 3, null);
         File.WriteAllBytes(Path.Combine(Game, "other.dat"), RandomNumberGenerator.GetBytes(64));
         PackageInstaller.WriteJsonFile(Path.Combine(Game, EncodedStringTable.TextEntry44()),
             new MetadataHolder<Dictionary<string, FileSizePair<string, long>>>(new()
@@ -146,7 +146,7 @@ public sealed class ProgramJobTests
     {
         using var folder = new GameFolder();
         folder.Build();
-        PatchTestRunner.A(folder.Archive, EncodedStringTable.TextEntry154(), 3, null);
+        PatchTestRunner.WriteGameArchive(folder.Archive, EncodedStringTable.TextEntry154(), 3, null);
         var before = folder.Snapshot();
 
         var result = Run("", EncodedStringTable.TextEntry6(), folder.Package, EncodedStringTable.TextEntry7());
@@ -189,7 +189,7 @@ public sealed class PackageRuleTests
     public void BuildRefusesAnOriginalThatDoesNotMatchTheGameManifest()
     {
         using var folder = new GameFolder();
-        PatchTestRunner.A(folder.Archive, EncodedStringTable.TextEntry154(), 3, null);
+        PatchTestRunner.WriteGameArchive(folder.Archive, EncodedStringTable.TextEntry154(), 3, null);
 
         Assert.Throws<PatchRejectedException>(folder.Build);
         Assert.False(Directory.Exists(folder.Package));
@@ -201,7 +201,7 @@ public sealed class PackageRuleTests
         using var folder = new GameFolder();
         File.WriteAllBytes(Path.Combine(folder.Replacements, EncodedStringTable.TextEntry263()), new byte[762]);
         var header = Path.Combine(folder.Game, EncodedStringTable.TextEntry229());
-        PatchTestRunner.A(header, EncodedStringTable.TextEntry58(), 1, new byte[383]);
+        PatchTestRunner.WriteGameArchive(header, EncodedStringTable.TextEntry58(), 1, new byte[383]);
         PackageInstaller.WriteJsonFile(Path.Combine(folder.Game, EncodedStringTable.TextEntry44()),
             new MetadataHolder<Dictionary<string, FileSizePair<string, long>>>(new()
             {
