@@ -24,7 +24,7 @@ static class AudioPatchVerifier
     {
         // HashHex returns lowercase hex, so the stored digest must be lowercase for the string
         // comparison to succeed.
-        if (!IsAudioPath(path) || data.Length != 6986 || HashHex(data) != EncodedStringTable.TextEntry296()) throw new System.IO.InvalidDataException(EncodedStringTable.TextEntry297());
+        if (!IsAudioPath(path) || data.Length != ExpectedSize || HashHex(data) != EncodedStringTable.TextEntry296()) throw new System.IO.InvalidDataException(EncodedStringTable.TextEntry297());
     }
     /// <summary>
     /// Rejects the payload unless the resource name, the entry name, the size and the hash all
@@ -32,7 +32,7 @@ static class AudioPatchVerifier
     /// </summary>
     internal static void VerifyAudioPayload(string resourceName, string entryName, byte[] data)
     {
-        if (resourceName != EncodedStringTable.TextEntry57() || entryName != EncodedStringTable.TextEntry250() || data.Length != 6986 || HashHex(data) != EncodedStringTable.TextEntry298())
+        if (resourceName != EncodedStringTable.TextEntry57() || entryName != EncodedStringTable.TextEntry250() || data.Length != ExpectedSize || HashHex(data) != EncodedStringTable.TextEntry298())
             throw new System.IO.InvalidDataException(EncodedStringTable.TextEntry299());
     }
     /// <summary>
@@ -78,14 +78,14 @@ static class PayloadVerifier
     internal static bool IsEntryName(string path) => path.Equals(EncodedStringTable.TextEntry263(), System.StringComparison.Ordinal);
     internal static void VerifyEntry(string path, byte[] data)
     {
-        if (!IsEntryName(path) || data.Length != 762 || HashHex(data) != EncodedStringTable.TextEntry289()) throw new System.IO.InvalidDataException(EncodedStringTable.TextEntry290());
+        if (!IsEntryName(path) || data.Length != ExpectedSize || HashHex(data) != EncodedStringTable.TextEntry289()) throw new System.IO.InvalidDataException(EncodedStringTable.TextEntry290());
     }
     /// <summary>
     /// Checks only the 383-byte form. No name is involved.
     /// </summary>
     internal static void VerifyPayloadBytes(byte[] data)
     {
-        if (data.Length != 383 || HashHex(data) != EncodedStringTable.TextEntry291()) throw new System.IO.InvalidDataException(EncodedStringTable.TextEntry292());
+        if (data.Length != ExpectedPatchedSize || HashHex(data) != EncodedStringTable.TextEntry291()) throw new System.IO.InvalidDataException(EncodedStringTable.TextEntry292());
     }
     /// <summary>
     /// A suffix-matching path must be the one entry name and belong to one mod name. That mod must

@@ -29,10 +29,10 @@ internal sealed class DiagnosticLogWriter {
 			string detail=error==null?StringTable.StringAt37():StringTable.CachedString497()+error.GetType().FullName+StringTable.CachedString498()+error.HResult.ToString(StringTable.CachedString499());
 			byte[] bytes=Encoding.UTF8.GetBytes($"{DateTimeOffset.UtcNow.ToString(StringTable.CachedString500())}{StringTable.CachedString501()}{version}{StringTable.CachedString502()}{phase}{detail}{StringTable.StringAt153()}");
 			// An entry over 65536 bytes is dropped, since even an emptied file could not hold it.
-			if(bytes.Length>65536) return null;string directory=logRoot??Path.Combine(SkinStorage.DefaultRoot,StringTable.StringAt125()),path=Path.Combine(directory,StringTable.CachedString503());
+			if(bytes.Length>MaxLogBytes) return null;string directory=logRoot??Path.Combine(SkinStorage.DefaultRoot,StringTable.StringAt125()),path=Path.Combine(directory,StringTable.CachedString503());
 			// The static lock serializes all writers in the process. If appending would pass 65536
 			// bytes the file is emptied first, so it never exceeds that size.
-			lock(writeLock){Directory.CreateDirectory(directory);using var stream=new FileStream(path,FileMode.OpenOrCreate,FileAccess.Write,FileShare.Read);if(stream.Length+bytes.Length>65536) stream.SetLength(0);stream.Seek(0,SeekOrigin.End);stream.Write(bytes);}
+			lock(writeLock){Directory.CreateDirectory(directory);using var stream=new FileStream(path,FileMode.OpenOrCreate,FileAccess.Write,FileShare.Read);if(stream.Length+bytes.Length>MaxLogBytes) stream.SetLength(0);stream.Seek(0,SeekOrigin.End);stream.Write(bytes);}
 			return path;
 		} catch { return null; }
 	}

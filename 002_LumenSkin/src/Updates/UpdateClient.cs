@@ -69,10 +69,9 @@ namespace Updates
             await DownloadAndHashAsync(new System.Uri(requestUri, App.Resources.StringTable.CachedString684()), authToken, userAgent, manifestBuffer, 2097152, default, token);
             var manifestBytes = manifestBuffer.ToArray();
             using var document = System.Text.Json.JsonDocument.Parse(manifestBytes);
-            System.Text.Json.JsonElement updateElement;
             var root = document.RootElement;
             // A missing or null update property means no update is available.
-            if (!root.TryGetProperty(App.Resources.StringTable.CachedString685(), out updateElement) || updateElement.ValueKind == System.Text.Json.JsonValueKind.Null)
+            if (!root.TryGetProperty(App.Resources.StringTable.CachedString685(), out var updateElement) || updateElement.ValueKind == System.Text.Json.JsonValueKind.Null)
                 return null;
 
             var manifest = System.Text.Json.JsonSerializer.Deserialize<UpdateManifest>(updateElement);
@@ -90,7 +89,7 @@ namespace Updates
             // suffix, so the manifest cannot point the download anywhere else. Sizes are limited
             // to 256 MiB. The installer minimum of 68 bytes matches the smallest file
             // VerifyInstaller can accept.
-            if (!IsSha256Hex(manifest.PackageSha256) || !IsSha256Hex(manifest.InstallerSha256) || manifest.PackageUrl != App.Resources.StringTable.CachedString479() + manifest.PackageSha256 + App.Resources.StringTable.CachedString480() || manifest.PackageSize < 1 || manifest.PackageSize > 268435456 || manifest.InstallerSize < 68 || manifest.InstallerSize > 268435456)
+            if (!IsSha256Hex(manifest.PackageSha256) || !IsSha256Hex(manifest.InstallerSha256) || manifest.PackageUrl != App.Resources.StringTable.CachedString479() + manifest.PackageSha256 + App.Resources.StringTable.CachedString480() || manifest.PackageSize < 1 || manifest.PackageSize > MaxPackageBytes || manifest.InstallerSize < 68 || manifest.InstallerSize > MaxPackageBytes)
                 throw new System.IO.InvalidDataException(App.Resources.StringTable.CachedString689());
 
             LumenSkin.LauncherService.EnsureNoReparsePoints(updateDirectory);
